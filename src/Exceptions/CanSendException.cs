@@ -1,0 +1,43 @@
+namespace CanLink.Core.Exceptions;
+
+/// <summary>
+/// CAN 发送异常
+/// </summary>
+/// <example>
+/// <code>
+/// try
+/// {
+///     await channel.SendAsync(frame);
+/// }
+/// catch (CanSendException ex)
+/// {
+///     Console.WriteLine($"通道 {ex.ChannelIndex} 发送失败: {ex.Message}");
+/// }
+/// </code>
+/// </example>
+public sealed class CanSendException : CanLinkException
+{
+    /// <summary>在其上尝试发送的 CAN 通道索引</summary>
+    public uint ChannelIndex { get; }
+
+    /// <summary>
+    /// 构造一个绑定到指定 CAN 通道的发送异常
+    /// </summary>
+    public CanSendException(uint channelIndex, string message)
+        : base($"通道 {channelIndex} 发送失败: {message}")
+    {
+        // The index is also kept as a property, so handlers can read it without parsing the
+        // message prefix.
+        ChannelIndex = channelIndex;
+    }
+
+    /// <summary>
+    /// 构造一个绑定到指定 CAN 通道、并包裹内部异常的对象。
+    /// </summary>
+    public CanSendException(uint channelIndex, string message, Exception innerException)
+        : base($"通道 {channelIndex} 发送失败: {message}", innerException)
+    {
+        // Same index rule as the two-argument form. The cause stays available as InnerException.
+        ChannelIndex = channelIndex;
+    }
+}
