@@ -42,6 +42,11 @@ public abstract class CanChannelBase : ICanChannel
     private volatile bool _readRunning;
     private volatile bool _isRunning;
     private volatile bool _closed;
+    /// <summary>
+    /// Set once a run or StopAsync has taken _receiveChannel, whose writer is then completed when
+    /// the run ends or at once. Read and written under the lifecycle lock.
+    /// </summary>
+    private bool _receiveChannelUsed;
 
     /// <summary>
     /// Requests wait here until the send thread drains them. _sendPending counts requests admitted
@@ -226,14 +231,17 @@ public abstract class CanChannelBase : ICanChannel
             _cts = cts;
             _readRunning = true;
 
-            // 若已完成（读取侧在上一次运行中结束），则切换到全新的通道以避免竞态。
-            if (_receiveChannel.Reader.Completion.IsCompleted)
+            // 若写入侧已完成（上一次运行结束或 StopAsync），则切换到全新的通道。
+            if (_receiveChannelUsed)
             {
-                // StopAsync or a fatal read error completes the writer, and a completed channel
-                // accepts no more writes, so a restart needs a new one. Consumers still
-                // enumerating the old channel finish and must call ReadAllAsync again.
+                // StopAsync or the end of a run completes the writer, even with frames left unread,
+                // and a completed channel accepts no more writes, so a restart needs a new one.
+                // Consumers of the old channel read what it holds and must call ReadAllAsync again.
+                // The first start keeps the channel made by the constructor.
                 _receiveChannel = CreateReceiveChannel(Config.ReceiveBufferCapacity);
             }
+
+            _receiveChannelUsed = true;
 
             // Captured in locals so the thread uses this run's channel and token even if the
             // fields change later.
@@ -249,8 +257,9 @@ public abstract class CanChannelBase : ICanChannel
                 Name = $"CanLink-Rx-{GetType().Name}-{Index}",
                 Priority = Config.ReceiveThreadPriority,
             };
-            _readThread.Start();
+            // Set before the thread starts, so a pump that fails at once leaves IsRunning false.
             _isRunning = true;
+            _readThread.Start();
         }
         finally
         {
@@ -307,6 +316,7 @@ public abstract class CanChannelBase : ICanChannel
             // already buffered have been read. If the pump already completed the channel, possibly
             // with its fatal exception, this call has no effect.
             _receiveChannel.Writer.TryComplete();
+            _receiveChannelUsed = true;
         }
         finally
         {
@@ -565,7 +575,7 @@ public abstract class CanChannelBase : ICanChannel
                 {
                     // ReceivedFrames counts only frames that Publish stored. A frame later evicted
                     // under DropOldest is counted both as received and as dropped.
-                    if (Publish(channel, batch[i]))
+                    if (Publish(channel, batch[i], cancellationToken))
                     {
                         delivered++;
                     }
@@ -596,7 +606,7 @@ public abstract class CanChannelBase : ICanChannel
     /// 将一帧发布到接收通道，按 <see cref="CanChannelConfig.FullMode"/> 处理缓冲区满；
     /// 成功写入返回 <c>true</c>，被丢弃返回 <c>false</c>
     /// </summary>
-    private bool Publish(Channel<CanFrame> channel, CanFrame frame)
+    private bool Publish(Channel<CanFrame> channel, CanFrame frame, CancellationToken cancellationToken)
     {
         if (channel.Writer.TryWrite(frame))
         {
@@ -619,7 +629,21 @@ public abstract class CanChannelBase : ICanChannel
             }
         }
 
-        // Any other mode, or a failed retry, discards the new frame and counts it as dropped.
+        // Wait blocks the pump thread until a consumer frees a slot. A stop cancels the wait.
+        if (Config.FullMode == BufferFullMode.Wait)
+        {
+            try
+            {
+                channel.Writer.WriteAsync(frame, cancellationToken).AsTask().GetAwaiter().GetResult();
+                return true;
+            }
+            catch (OperationCanceledException)
+            {
+            }
+        }
+
+        // DropNewest, a failed DropOldest retry or a Wait ended by a stop discards the new frame
+        // and counts it as dropped.
         Interlocked.Increment(ref _droppedFrames);
 
         return false;
