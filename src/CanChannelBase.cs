@@ -228,6 +228,8 @@ public abstract class CanChannelBase : ICanChannel
                 throw;
             }
 
+            // A run ended by a fatal read error leaves its source here, as StopAsync was not called.
+            _cts?.Dispose();
             _cts = cts;
             _readRunning = true;
 
